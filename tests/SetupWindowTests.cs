@@ -26,7 +26,7 @@ namespace DriftSnipInstaller.Tests {
         [Fact]
         public void PressOnEmptySurfaceDragsAndLeavesButtonsAnswering() {
             RunProgram(new string[0], form => {
-                Pixel(form, 0, 0);
+                Pixel(form, 0, 0); // paints once, so the click zones exist
                 Press(form, "OnMouseDown", 100, 440);
                 Press(form, "OnMouseDown", 500, 410); // Cancel
             });
