@@ -14,9 +14,9 @@ namespace DriftSnipInstaller.Tests {
             RunProgram(new string[0], form => {
                 Assert.IsType<MagDeckSetupForm>(form);
                 Assert.True(IsGold(Pixel(form, 291, 250)), "menu option starts selected");
-                Press(form, "OnMouseDown", 400, 250);
+                Press(form, 400, 250);
                 Assert.False(IsGold(Pixel(form, 291, 250)), "a click on the row clears its dot");
-                Press(form, "OnMouseDown", 400, 250);
+                Press(form, 400, 250);
                 Assert.True(IsGold(Pixel(form, 291, 250)), "a second click sets it again");
                 typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(form, new object[] { new KeyEventArgs(Keys.Escape) });
@@ -27,8 +27,8 @@ namespace DriftSnipInstaller.Tests {
         public void PressOnEmptySurfaceDragsAndLeavesButtonsAnswering() {
             RunProgram(new string[0], form => {
                 Pixel(form, 0, 0); // paints once, so the click zones exist
-                Press(form, "OnMouseDown", 100, 440);
-                Press(form, "OnMouseDown", 500, 410); // Cancel
+                Press(form, 100, 440);
+                Press(form, 500, 410); // Cancel
             });
         }
 
@@ -68,8 +68,8 @@ namespace DriftSnipInstaller.Tests {
             }
         }
 
-        static void Press(Form form, string handler, int x, int y) {
-            typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+        static void Press(Form form, int x, int y) {
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(form, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
         }
 
