@@ -127,6 +127,13 @@ namespace DriftSnipInstaller {
             }
         }
 
+        // The system close keystroke and the taskbar are refused mid-install too: the worker would
+        // die with the process and leave a half-written install. A preview runs no worker.
+        protected override void OnFormClosing(FormClosingEventArgs e) {
+            base.OnFormClosing(e);
+            if (e.CloseReason == CloseReason.UserClosing && _stage == InstallStage.Installing && !_previewMode) e.Cancel = true;
+        }
+
         protected override void Dispose(bool disposing) {
             if (disposing) {
                 // Fonts are created once in the constructor and disposed here along with the

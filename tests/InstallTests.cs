@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
+
+// InstallTests moves HOME and opens the window too, so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DriftSnipInstaller.Tests {
     // Runs the embedded Install.ps1 as the form does. Needs stubs/ first on PATH and pwsh and
@@ -10,17 +15,20 @@ namespace DriftSnipInstaller.Tests {
     public class InstallTests : IDisposable {
         readonly string _home = Path.Combine(Path.GetTempPath(), "DriftSnipTests-" + Guid.NewGuid().ToString("N"));
         readonly string _oldHome = Environment.GetEnvironmentVariable("HOME");
+        readonly string _oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         readonly List<float> _reported = new List<float>();
         readonly string _host;
 
         public InstallTests() {
             Directory.CreateDirectory(_home);
             Environment.SetEnvironmentVariable("HOME", _home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _home); // the window's default folder
             _host = Path.Combine(_home, ".windows-stand-in");
         }
 
         public void Dispose() {
             Environment.SetEnvironmentVariable("HOME", _oldHome);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldData);
             Directory.Delete(_home, true);
         }
 
@@ -44,6 +52,21 @@ namespace DriftSnipInstaller.Tests {
             Assert.True(File.Exists(Path.Combine(_host, "Desktop", "Drift Snip.lnk")));
             Assert.True(File.Exists(Path.Combine(_host, "Programs", "Drift Snip.lnk")));
             Assert.False(File.Exists(Path.Combine(_host, "Startup", "Drift Snip.lnk")));
+        }
+
+        [Fact]
+        public void WindowRefusesToCloseUntilTheInstallEnds() {
+            SetupWindowTests.RunProgram(new string[0], form => {
+                typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(form, new object[] { new KeyEventArgs(Keys.Enter) });
+                // The timer keeps closing the window until the install lets it.
+                var timer = new Timer { Interval = 200 };
+                timer.Tick += (s, e) => form.Close();
+                timer.Start();
+                form.Close(); // as Alt+F4 or the taskbar does
+                Assert.False(form.IsDisposed, "the window closed mid-install");
+            });
+            Assert.True(File.Exists(Path.Combine(_home, "DriftSnip", "DriftSnip.cmd")));
         }
 
         [Fact]

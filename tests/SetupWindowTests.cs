@@ -42,7 +42,7 @@ namespace DriftSnipInstaller.Tests {
             });
         }
 
-        static void RunProgram(string[] args, Action<Form> drive) {
+        internal static void RunProgram(string[] args, Action<Form> drive) {
             Exception failure = null;
             var ui = new Thread(() => {
                 EventHandler onIdle = null;
