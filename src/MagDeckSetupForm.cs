@@ -457,7 +457,7 @@ namespace DriftSnipInstaller {
             }
 
             const float rOuter = 78f;
-            using (var ticksPen = new Pen(Color.FromArgb(46, 245, 242, 235), 1f)) {
+            using (var ticksPen = new Pen(Color.FromArgb(46, C_ALABASTER), 1f)) {
                 g.DrawEllipse(ticksPen, cx - rOuter, cy - rOuter, rOuter * 2f, rOuter * 2f);
                 // Lens cross-hair ticks outside the outer ring (the "foveated" north/south/east/west marks)
                 g.DrawLine(ticksPen, cx, cy - rOuter - 12, cx, cy - rOuter + 6);
