@@ -445,14 +445,14 @@ namespace DriftSnipInstaller {
         void DrawApertureEmblem(Graphics g, float cx, float cy) {
             // Ambient fog halo that wakes up with the zoom/lens metaphor
             const float half = 114f;
-            using (var ampPath = new GraphicsPath()) {
-                ampPath.AddEllipse(cx - half, cy - half, half * 2f, half * 2f);
-                using (var ampGlow = new PathGradientBrush(ampPath)) {
+            using (var haloPath = new GraphicsPath()) {
+                haloPath.AddEllipse(cx - half, cy - half, half * 2f, half * 2f);
+                using (var haloGlow = new PathGradientBrush(haloPath)) {
                     // The halo is brighter on the Complete stage than on the others.
                     int alpha = _stage == InstallStage.Complete ? 38 : 26;
-                    ampGlow.CenterColor = Color.FromArgb(alpha, C_GOLD);
-                    ampGlow.SurroundColors = new[] { Color.FromArgb(0, 0, 0, 0) };
-                    g.FillPath(ampGlow, ampPath);
+                    haloGlow.CenterColor = Color.FromArgb(alpha, C_GOLD);
+                    haloGlow.SurroundColors = new[] { Color.FromArgb(0, 0, 0, 0) };
+                    g.FillPath(haloGlow, haloPath);
                 }
             }
 
@@ -483,17 +483,17 @@ namespace DriftSnipInstaller {
             }
 
             // Inner drift-sight bracket (white, caps the drift ellipse)
-            const float e = 33f, arm = 12f;
+            const float corner = 33f, arm = 12f;
             using (var innerPen = new Pen(Color.FromArgb(228, C_ALABASTER), 1.9f) {
                        StartCap = LineCap.Square, EndCap = LineCap.Square }) {
-                g.DrawLine(innerPen, cx - e, cy - e, cx - e + arm, cy - e);
-                g.DrawLine(innerPen, cx - e, cy - e, cx - e, cy - e + arm);
-                g.DrawLine(innerPen, cx + e, cy - e, cx + e - arm, cy - e);
-                g.DrawLine(innerPen, cx + e, cy - e, cx + e, cy - e + arm);
-                g.DrawLine(innerPen, cx - e, cy + e, cx - e + arm, cy + e);
-                g.DrawLine(innerPen, cx - e, cy + e, cx - e, cy + e - arm);
-                g.DrawLine(innerPen, cx + e, cy + e, cx + e - arm, cy + e);
-                g.DrawLine(innerPen, cx + e, cy + e, cx + e, cy + e - arm);
+                g.DrawLine(innerPen, cx - corner, cy - corner, cx - corner + arm, cy - corner);
+                g.DrawLine(innerPen, cx - corner, cy - corner, cx - corner, cy - corner + arm);
+                g.DrawLine(innerPen, cx + corner, cy - corner, cx + corner - arm, cy - corner);
+                g.DrawLine(innerPen, cx + corner, cy - corner, cx + corner, cy - corner + arm);
+                g.DrawLine(innerPen, cx - corner, cy + corner, cx - corner + arm, cy + corner);
+                g.DrawLine(innerPen, cx - corner, cy + corner, cx - corner, cy + corner - arm);
+                g.DrawLine(innerPen, cx + corner, cy + corner, cx + corner - arm, cy + corner);
+                g.DrawLine(innerPen, cx + corner, cy + corner, cx + corner, cy + corner - arm);
             }
 
             // Inner pinpoint (coral) – "this pixel"
@@ -625,8 +625,8 @@ namespace DriftSnipInstaller {
                 // then 14 px after each separator dot.
                 px += g.MeasureString(stages[i], _fHint).Width + 6f;
                 if (i < stages.Length - 1) {
-                    using (var dotBrClear = new SolidBrush(C_DIM))
-                        g.DrawString("·", _fHint, dotBrClear, px, 258f);
+                    using (var sepBr = new SolidBrush(C_DIM))
+                        g.DrawString("·", _fHint, sepBr, px, 258f);
                     px += 14f;
                 }
             }
